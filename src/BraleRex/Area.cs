@@ -1,0 +1,17 @@
+/*
+ * Holds one named area on a layer as a set of long cell keys.
+ */
+using System.Collections.Generic;
+using BepInEx.Logging;
+using HarmonyLib;
+using UnityEngine;
+
+namespace BraleRex
+{
+    internal sealed class Area
+    {
+        internal string Layer;
+        internal string Name;
+        internal readonly HashSet<long> Cells = new HashSet<long>();
+    }
+}
