@@ -77,6 +77,7 @@ namespace Tests
             host.Tick();
             host.Tick();
             Assert.Equal(HttpStatusCode.Forbidden, host.Http.GetAsync(new Uri(new Uri(host.Address), "/areas")).Result.StatusCode);
+            AssertPage();
 
             HttpResponseMessage saved = host.Post("areas", "bralerex 1\narea fire Camp\nr -1 -3 -2 -1\nr 0 2\nend\narea limit Lock\nr 0 1\nend\n");
             Assert.Equal("Saved.", host.Text(saved));
@@ -174,6 +175,13 @@ namespace Tests
             Assert.ThrowsAny<Exception>(() => host.Http.GetAsync(address + "areas").Result);
             host.Update();
             Assert.Equal(HttpStatusCode.OK, host.Get("areas").StatusCode);
+        }
+
+        private void AssertPage()
+        {
+            string page = host.Text(host.Get(""));
+            Assert.Contains("<h1>Test</h1>", page);
+            Assert.Contains("data-layers=\"fire\"", page);
         }
     }
 }
