@@ -174,7 +174,7 @@ namespace Tests
             Program.Send(host.Plugin, "OnDestroy");
             Assert.ThrowsAny<Exception>(() => host.Http.GetAsync(address + "areas").Result);
             host.Update();
-            Assert.Equal(HttpStatusCode.OK, host.Get("areas").StatusCode);
+            AssertPage();
         }
 
         private void AssertPage()

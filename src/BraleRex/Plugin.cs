@@ -971,6 +971,9 @@ namespace BraleRex
                 server.Dispose();
                 server = null;
             }
+            // A later server of this mod starts empty, so the page and the limit area are given again.
+            htmlWorld = null;
+            lockedStamp = DateTime.MinValue;
             if (isHost)
             {
                 try
