@@ -118,7 +118,10 @@ namespace Example
                 if ((float)c[3] > 0f)
                 {
                     parts.Add(new Fireplace { m_maxFuel = (float)c[3], m_infiniteFuel = (bool)c[4] });
-                    Burning.Add((string)c[0]);
+                    if (!(bool)c[4])
+                    {
+                        Burning.Add((string)c[0]);
+                    }
                 }
                 if ((bool)c[5])
                 {

@@ -24,7 +24,7 @@ namespace Tests
     {
     }
 
-    public sealed class Host
+    public sealed class Host : IDisposable
     {
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "hearthandhome-tests-" + Guid.NewGuid().ToString("N"));
         public readonly HearthAndHomePlugin Plugin;
@@ -46,6 +46,12 @@ namespace Tests
             Plugin = new HearthAndHomePlugin();
             Program.Send(Plugin, "Awake");
             ConfigAfterAwake = File.ReadAllText(cfg);
+        }
+
+        public void Dispose()
+        {
+            Program.Send(Plugin, "OnDestroy");
+            Directory.Delete(Dir, true);
         }
 
         public string BraleRex => Path.Combine(Dir, "BraleRex");
