@@ -151,20 +151,25 @@ namespace BraleRex
 
         private static void Chunk(Stream file, string type, byte[] data, int length)
         {
-            byte[] bytes = new byte[8 + length];
-            Put(bytes, 0, (uint)length);
-            Encoding.ASCII.GetBytes(type, 0, 4, bytes, 4);
-            Array.Copy(data, 0, bytes, 8, length);
+            byte[] head = new byte[8];
+            Put(head, 0, (uint)length);
+            Encoding.ASCII.GetBytes(type, 0, 4, head, 4);
             // The CRC covers the type and the data, not the length.
-            uint crc = 0xFFFFFFFF;
-            for (int i = 4; i < bytes.Length; i++)
-            {
-                crc = CrcTable[(crc ^ bytes[i]) & 0xFF] ^ (crc >> 8);
-            }
-            file.Write(bytes, 0, bytes.Length);
+            uint crc = Crc(Crc(0xFFFFFFFF, head, 4, 8), data, 0, length);
+            file.Write(head, 0, 8);
+            file.Write(data, 0, length);
             byte[] end = new byte[4];
             Put(end, 0, ~crc);
             file.Write(end, 0, 4);
+        }
+
+        private static uint Crc(uint crc, byte[] bytes, int from, int to)
+        {
+            for (int i = from; i < to; i++)
+            {
+                crc = CrcTable[(crc ^ bytes[i]) & 0xFF] ^ (crc >> 8);
+            }
+            return crc;
         }
 
         private static void Put(byte[] bytes, int at, uint value)
