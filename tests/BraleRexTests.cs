@@ -121,6 +121,11 @@ namespace Tests
                 host.Tick();
                 host.Tick();
                 Assert.Equal("bralerex 1\narea limit Spawn Island Lock\nr 3 2\nend\n", host.Text(host.Get("locked")));
+                // The next editor server after Stop gets the limit area too.
+                Program.Send(host.Plugin, "OnDestroy");
+                host.Tick();
+                host.Tick();
+                Assert.Equal("bralerex 1\narea limit Spawn Island Lock\nr 3 2\nend\n", host.Text(host.Get("locked")));
             }
             finally
             {
