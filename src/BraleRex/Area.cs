@@ -2,9 +2,6 @@
  * Holds one named area on a layer as a set of long cell keys.
  */
 using System.Collections.Generic;
-using BepInEx.Logging;
-using HarmonyLib;
-using UnityEngine;
 
 namespace BraleRex
 {

@@ -17,8 +17,7 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
+using BepInEx.Logging;
 using UnityEngine;
 
 namespace BraleRex
@@ -476,7 +475,7 @@ namespace BraleRex
             }
         }
 
-        private static BepInEx.Logging.ManualLogSource log;
+        private static ManualLogSource log;
         private static string mod;
         /// <summary>
         /// The world whose file is open; Update compares it with the live world to detect a change
@@ -510,7 +509,7 @@ namespace BraleRex
         /// <summary>
         /// Must run before Update does anything, since Update returns early while the log is unset.
         /// </summary>
-        internal static void Init(string modName, BepInEx.Logging.ManualLogSource logSource)
+        internal static void Init(string modName, ManualLogSource logSource)
         {
             mod = modName;
             log = logSource;
