@@ -41,7 +41,7 @@ namespace BraleRex
         /// First line every area file must carry; Parse rejects a file without it and the editor
         /// host writes it alone when no file exists yet.
         /// </summary>
-        private const string Header = "bralerex 1";
+        internal const string Header = "bralerex 1";
 
         /// <summary>
         /// The list of areas is the source of truth; byLayer is derived from it and is stale until
@@ -434,7 +434,7 @@ namespace BraleRex
             {
                 if (a.GetName().Name == "SpawnIslandLock")
                 {
-                    s = s.Length == 0 ? "limit" : s + ",limit";
+                    s = s.Length == 0 ? AreaMap.Limit : s + "," + AreaMap.Limit;
                     break;
                 }
             }
@@ -790,7 +790,7 @@ namespace BraleRex
                 }
                 // Without a file yet, the editor starts from the bare header, which Parse accepts
                 // as an empty map.
-                server.AreasText = File.Exists(areasPath) ? File.ReadAllText(areasPath) : "bralerex 1\n";
+                server.AreasText = File.Exists(areasPath) ? File.ReadAllText(areasPath) : AreaMap.Header + "\n";
                 WriteShortcut();
                 log.LogInfo("Area editor ready at " + server.Address);
             }

@@ -156,8 +156,8 @@ namespace HearthAndHome
             AreaService.Init(PluginName, Log);
             // SeedCells is called back for the seed; it returns null until FindCenter has
             // succeeded.
-            AreaService.AddSeed("fire", "Spawn island", SeedCells);
-            Options.Register("fire", ReadOptions, WriteOptions);
+            AreaService.AddSeed(AreaMap.Fire, "Spawn island", SeedCells);
+            Options.Register(AreaMap.Fire, ReadOptions, WriteOptions);
             Log.LogInfo($"{PluginName} {PluginVersion} loaded");
         }
 
@@ -248,10 +248,9 @@ namespace HearthAndHome
                 // the circle; with radius 150, rx takes the values -150, -142, ..., 146 (38 per
                 // axis), and the point (146, 0) passes because 146² = 21316 ≤ 22500.
                 float rad = _radius.Value;
-                const float c = 8f;
-                for (float rx = -rad; rx <= rad; rx += c)
+                for (float rx = -rad; rx <= rad; rx += AreaMap.CellSize)
                 {
-                    for (float rz = -rad; rz <= rad; rz += c)
+                    for (float rz = -rad; rz <= rad; rz += AreaMap.CellSize)
                     {
                         if (rx * rx + rz * rz <= rad * rad)
                         {
@@ -717,9 +716,9 @@ namespace HearthAndHome
         private bool InSpawnArea(Vector3 pos)
         {
             // A shape drawn in the area editor takes over.
-            if (AreaService.HasLayer("fire"))
+            if (AreaService.HasLayer(AreaMap.Fire))
             {
-                return AreaService.Inside("fire", pos);
+                return AreaService.Inside(AreaMap.Fire, pos);
             }
             // Circle test on X and Z only, with height ignored; for radius 150, a point at (100,
             // 100) from the center gives 20000 ≤ 22500 and is inside.
