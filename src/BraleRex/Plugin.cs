@@ -811,7 +811,7 @@ namespace BraleRex
             {
                 server.MapPath = cacheBase;
             }
-            else if ((renderer == null || renderer.Finished) && Time.unscaledTime >= nextRender)
+            else if (renderer == null || renderer.Finished)
             {
                 // The map is rendered at most every thirty seconds, once the minimap exists.
                 if (Time.unscaledTime >= nextRender)
