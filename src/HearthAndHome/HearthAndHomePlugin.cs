@@ -351,9 +351,9 @@ namespace HearthAndHome
             }
 
             var lightEntries = new List<string>();
-            var items = new System.Text.StringBuilder();
-            var fires = new System.Text.StringBuilder();
-            var baths = new System.Text.StringBuilder();
+            var items = new StringBuilder();
+            var fires = new StringBuilder();
+            var baths = new StringBuilder();
             foreach (var prefab in ZNetScene.instance.m_prefabs)
             {
                 if (prefab == null)
